@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Collections.Specialized;
 using System.Data.Services.Client;
 using System.Net;
@@ -71,10 +72,18 @@ namespace BackupObjects
         #region Load
         internal BackupObject Load(Guid id)
         {
+            return Load(item => item.PartitionKey == id.ToString(), id);
+        }
+
+        /// <summary>
+        /// Loads the backup whose row matches; id names it in the log.
+        /// </summary>
+        private static BackupObject Load(Expression<Func<BackupObjectRow, bool>> match, object id)
+        {
             TableStorageDataServiceContext serviceContext = BackupObjectsList.CreateDataServiceContext();
 
             var query = serviceContext.CreateQuery<BackupObjectRow>(_tableName)
-                                                    .Where(item => item.PartitionKey == id.ToString());
+                                                    .Where(match);
             // Wrapping the query applies the table retry policy of three tries one second apart.
             var tableQuery = new TableStorageDataServiceQuery<BackupObjectRow>((DataServiceQuery<BackupObjectRow>)query, _tableRetry);
             var tableRow = tableQuery.ExecuteWithRetries();
@@ -101,7 +110,7 @@ namespace BackupObjects
 
         internal BackupObject Load(string Name)
         {
-            return null;
+            return Load(item => item.Name == Name, Name);
         }
 
         #endregion
