@@ -10,7 +10,7 @@ public class FirstRequestInitializationTests
     [Fact]
     public void FirstRequestMakesTheAdminAnAdministratorAndSettingChangesRestartTheRole()
     {
-        string adminName = ConfigurationManager.AppSettings["AdminName"];
+        string adminName = "webmaster";
         File.Delete("aspnetdb.sqlite");
         Global.CreateMembershipDatabase("aspnetdb.sql");
         RoleEnvironment.IsAvailable = true;
@@ -18,7 +18,8 @@ public class FirstRequestInitializationTests
         FirstRequestInitialization.Initialize(null, adminName);
 
         Assert.True(Roles.IsUserInRole(adminName, "Administrators"));
-        Assert.True(Membership.ValidateUser(adminName, adminName));
+        Assert.True(Membership.ValidateUser(adminName, ConfigurationManager.AppSettings["AdminPassword"]));
+        Assert.False(Membership.ValidateUser(adminName, adminName));
         Assert.Equal("admin@mail.example", Membership.GetUser(adminName).Email);
         Assert.True(RoleEnvironment.AnnounceChanging(new RoleEnvironmentConfigurationSettingChange()));
         Assert.False(RoleEnvironment.AnnounceChanging(new RoleEnvironmentTopologyChange()));

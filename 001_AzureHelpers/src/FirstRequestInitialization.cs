@@ -3,6 +3,7 @@ using System.Web;
 using System.Linq;
 using Microsoft.WindowsAzure.ServiceRuntime;
 using System.Web.Security;
+using System.Configuration;
 
 namespace AzureHelpers
 {
@@ -41,7 +42,7 @@ namespace AzureHelpers
 
             if (null == Membership.GetUser(adminName))
             {
-                Membership.CreateUser(adminName, adminName, "admin@mail.example");
+                Membership.CreateUser(adminName, ConfigurationManager.AppSettings["AdminPassword"], "admin@mail.example");
                 Roles.AddUserToRole(adminName, "Administrators");
             }
 

@@ -92,9 +92,8 @@ namespace BackupObjects
             BackupObject backup = null;
             foreach (var row in tableRow)
             {
-                // count is checked before it is incremented, so the warning first fires on the
-                // third row, not the second.
-                if (count++ > 1)
+                // The warning fires from the second matching row on.
+                if (++count > 1)
                 {
                     Log.Write(EventKind.Warning, "There are multiple backups with the same ID (ID={0}) in the backup table. backup ID should be unique.", id);
                 }
@@ -250,10 +249,8 @@ namespace BackupObjects
             BackupObjectRow tableRow = null;
             foreach (var row in tableRows)
             {
-                // count is tested before incrementing, so deletion is abandoned only from the
-                // third matching row on; with exactly two rows count ends at 2 and nothing is
-                // deleted.
-                if (count++ > 1)
+                // Deletion is abandoned from the second matching row on.
+                if (++count > 1)
                 {
                     Log.Write(EventKind.Warning, "There are multiple backups with the same ID (ID={0}) in the backup table. backup ID should be unique.", id );
                     return;
@@ -261,7 +258,7 @@ namespace BackupObjects
                 tableRow = row;
             }
 
-            // Deletes only when exactly one row matched; zero or two matches just log a warning.
+            // Deletes only when exactly one row matched; none just logs a warning.
             if (count != 1)
             {
                 Log.Write(EventKind.Warning, "not found backup id {0} in the backup table. .", id);
