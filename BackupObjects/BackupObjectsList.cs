@@ -51,7 +51,7 @@ namespace BackupObjects
 
                 _account = StorageAccountInfo.GetDefaultTableStorageAccountFromConfiguration();
                 _blobStorage = BlobStorage.Create(bsCredentials);
-                _blobStorage.RetryPolicy = RetryPolicies.RetryN(3, TimeSpan.FromMilliseconds(100)); ;
+                _blobStorage.RetryPolicy = RetryPolicies.RetryN(NumRetries, TimeSpan.FromMilliseconds(100));
 
                 _tableStorage = TableStorage.Create(_account);
                 // TryCreateTable lets this run again when the table already exists.
@@ -86,11 +86,11 @@ namespace BackupObjects
                                                     .Where(match);
             // Wrapping the query applies the table retry policy of three tries one second apart.
             var tableQuery = new TableStorageDataServiceQuery<BackupObjectRow>((DataServiceQuery<BackupObjectRow>)query, _tableRetry);
-            var tableRow = tableQuery.ExecuteWithRetries();
+            var tableRows = tableQuery.ExecuteWithRetries();
 
             int count = 0;
             BackupObject backup = null;
-            foreach (var row in tableRow)
+            foreach (var row in tableRows)
             {
                 // The warning fires from the second matching row on.
                 if (++count > 1)
@@ -122,10 +122,10 @@ namespace BackupObjects
         /// </summary>
         private static void RemoveContentFromBlobStorage(BackupObjectRow row)
         {
-            BlobContainer serviceContext = _blobStorage.GetBlobContainer(row.ID);
+            BlobContainer container = _blobStorage.GetBlobContainer(row.ID);
             try
             {
-                serviceContext.DeleteBlob(row.ID);
+                container.DeleteBlob(row.ID);
             }
             catch (StorageException e)
             {
@@ -142,17 +142,17 @@ namespace BackupObjects
         {
             Contract.Requires(newBor != null);
 
-            BlobContainer serviceContext = _blobStorage.GetBlobContainer(newBor.ID);
+            BlobContainer container = _blobStorage.GetBlobContainer(newBor.ID);
 
             var metadata = new NameValueCollection();
             metadata.Add("Name", "backupcontainer");
-            serviceContext.CreateContainer(metadata, ContainerAccessControl.Private);
+            container.CreateContainer(metadata, ContainerAccessControl.Private);
 
             string blobID = newBor.ID;
             MemoryStream memoryStream = new MemoryStream(Content);
 
             BlobProperties bp = new BlobProperties(blobID);
-            serviceContext.CreateBlob(bp, new BlobContents(memoryStream), true);
+            container.CreateBlob(bp, new BlobContents(memoryStream), true);
         }
 
         /// <summary>
@@ -185,7 +185,7 @@ namespace BackupObjects
                 HttpStatusCode errorCode;
                 // A Conflict status means a row with this key already exists; that is treated as
                 // success and nothing is thrown.
-                if (TableStorageHelpers.EvaluateException(err, out errorCode) && (errorCode == (HttpStatusCode.Conflict)))
+                if (TableStorageHelpers.EvaluateException(err, out errorCode) && (errorCode == HttpStatusCode.Conflict))
                 {
                     // if backup already exist, no matter.
                     return;
@@ -211,7 +211,7 @@ namespace BackupObjects
             TableStorageDataServiceContext serviceContext = BackupObjectsList.CreateDataServiceContext();
 
             var query = serviceContext.CreateQuery<BackupObjectRow>(_tableName);
-            var tableQuery = new TableStorageDataServiceQuery<BackupObjectRow>((DataServiceQuery<BackupObjectRow>)query, _tableRetry);
+            var tableQuery = new TableStorageDataServiceQuery<BackupObjectRow>(query, _tableRetry);
             var tableRows = tableQuery.ExecuteAllWithRetries();
 
             if (tableRows != null)
@@ -279,12 +279,12 @@ namespace BackupObjects
         /// </summary>
         internal Stream GetBackupStream(Guid id)
         {
-            BlobContainer serviceContext = _blobStorage.GetBlobContainer(id.ToString());
+            BlobContainer container = _blobStorage.GetBlobContainer(id.ToString());
             try
             {
                 MemoryStream memoryStream = new MemoryStream();
 
-                serviceContext.GetBlob(id.ToString(), new BlobContents(memoryStream), false);
+                container.GetBlob(id.ToString(), new BlobContents(memoryStream), false);
 
                 // GetBlob leaves the position at the end, so without the seek a reader would get
                 // no bytes.
